@@ -107,7 +107,7 @@ namespace Evmeria.FENVITIX.EventPreprocessor
                                 else
                                 {
                                     /* read the string, hash it, and write the binary value to the output file */
-                                    string tmp = lineMatches.Groups[2].Value + strSalt;
+                                    string tmp = lineMatches.Groups[3].Value + strSalt;
                                     byte[] hashedImportedBytes = sha.ComputeHash(UTF8Encoding.UTF8.GetBytes(tmp)); /* Deterministically hashed value - all uppercase*/
                                     // SHA-512 gives 64 bytes. BitConverter writes them as
                                     // "AB-CD-..." and removing the dashes leaves 128 uppercase hex

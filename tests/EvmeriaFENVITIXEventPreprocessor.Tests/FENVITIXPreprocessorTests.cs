@@ -76,6 +76,19 @@ namespace Evmeria.FENVITIX.EventPreprocessor.Tests
             Assert.Equal("\"7\"|" + Hash("AB1 2CD", "SALT_PLACEHOLDER_2") + "|\"Nurse\"", staff[1]);
         }
 
+        [Fact]
+        public void AnyOtherFileNameHashesEveryColumnWithTheDefaultSalt()
+        {
+            string[] lines = Process("Other.csv", "\"A\"|\"B\"\n\"x\"|\"x\"\n\"y\"|\"y\"\n");
+
+            Assert.Equal(new[]
+            {
+                "\"A\"|\"B\"",
+                Hash("x", "DEFAULT_SALT_PLACEHOLDER") + "|" + Hash("x", "DEFAULT_SALT_PLACEHOLDER"),
+                Hash("y", "DEFAULT_SALT_PLACEHOLDER") + "|" + Hash("y", "DEFAULT_SALT_PLACEHOLDER"),
+            }, lines);
+        }
+
         [Theory]
         [InlineData("A|B\n\"1\"|\"2\"\n", "Failed to parse header")]
         [InlineData("\"A\"|\"B\"\n\"1\"|\"2\"|\"3\"\n", "contains a substring that is a valid csvString")]
