@@ -30,12 +30,17 @@ namespace Evmeria.FENVITIX.EventPreprocessor.Tests
             return inputFileName;
         }
 
-        // Runs the plug-in as the host does and returns the output lines.
+        // Runs the plug-in as the host does, writing inputFileName + ".out".
+        static void ProcessFile(string inputFileName)
+        {
+            IReportEventPreprocessor preprocessor = new FENVITIXPreprocessor();
+            preprocessor.ProcessFile(inputFileName, inputFileName + ".out", Guid.NewGuid().ToString());
+        }
+
         static string[] Process(string fileName, string content)
         {
             string inputFileName = InputFile(fileName, content);
-            IReportEventPreprocessor preprocessor = new FENVITIXPreprocessor();
-            preprocessor.ProcessFile(inputFileName, inputFileName + ".out", Guid.NewGuid().ToString());
+            ProcessFile(inputFileName);
             return File.ReadAllLines(inputFileName + ".out");
         }
 
@@ -96,11 +101,9 @@ namespace Evmeria.FENVITIX.EventPreprocessor.Tests
         public void MalformedInputThrowsAndIsLogged(string content, string message)
         {
             string inputFileName = InputFile("Other.csv", content);
-            IReportEventPreprocessor preprocessor = new FENVITIXPreprocessor();
 
             Exception ex = null;
-            string log = NewLogText(() =>
-                ex = Assert.Throws<Exception>(() => preprocessor.ProcessFile(inputFileName, inputFileName + ".out", "guid")));
+            string log = NewLogText(() => ex = Assert.Throws<Exception>(() => ProcessFile(inputFileName)));
 
             Assert.Contains(message, ex.Message);
             Assert.Contains("System.Exception: " + ex.Message, log);
@@ -110,9 +113,8 @@ namespace Evmeria.FENVITIX.EventPreprocessor.Tests
         public void GoodRunIsAppendedToTheLog()
         {
             string inputFileName = InputFile("Other.csv", "\"A\"\n\"x\"\n");
-            IReportEventPreprocessor preprocessor = new FENVITIXPreprocessor();
 
-            string log = NewLogText(() => preprocessor.ProcessFile(inputFileName, inputFileName + ".out", "guid"));
+            string log = NewLogText(() => ProcessFile(inputFileName));
 
             Assert.Contains("FENVITIXPreprocessor Log Started!", log);
             Assert.Contains("Package completed successfully for input " + inputFileName, log);
