@@ -144,7 +144,7 @@ namespace Evmeria.FENVITIX.EventPreprocessor
                             }
                             
                             /* Test for more fields in the current line than the header has */
-                            else if (subColMatches.Success && subColMatches.Groups[6].Captures.Count + 1 >= hdrCount)
+                            else if (subColMatches.Success && subColMatches.Groups[6].Captures.Count + 1 > hdrCount)
                             {
                                 throw new Exception(String.Format(@"New line starting at line {0} contains a substring that is a valid csvString of {1} columns, so we definitly have an error", lineNumber, hdrCount));
                             }
