@@ -64,7 +64,7 @@ namespace Evmeria.FENVITIX.EventPreprocessor
                     String nextInput = null;
                     int hdrCount;
                     /* Read in the header row and ensure that there are the correct number of columns */
-                    header = stream.ReadLine();
+                    header = stream.ReadLine() ?? "";
                     Match hdrMatches = CSV.Match(header);
                     /* Ensure a valid CSV line was found */
                     if (hdrMatches.Success)
