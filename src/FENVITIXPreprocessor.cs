@@ -252,6 +252,7 @@ namespace Evmeria.FENVITIX.EventPreprocessor
                 // The whole exception, including its stack trace, is logged before rethrowing so
                 // the caller still sees the failure.
                 logfile.WriteLine(DateTime.Now + @" "+ex);
+                System.IO.File.Delete(outputFileName);
                 throw;
             }
             finally
