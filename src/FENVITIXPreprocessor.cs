@@ -168,13 +168,9 @@ namespace Evmeria.FENVITIX.EventPreprocessor
 
                 return true;
             }
-            catch (Exception e)
+            catch
             {
-                string tmp = e.Message;
                 throw;
-            }
-            finally
-            {
             }
         }
 
