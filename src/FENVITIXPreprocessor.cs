@@ -107,8 +107,7 @@ namespace Evmeria.FENVITIX.EventPreprocessor
                                 else
                                 {
                                     /* read the string, hash it, and write the binary value to the output file */
-                                    string tmp = lineMatches.Groups[3].Value + strSalt;
-                                    byte[] hashedImportedBytes = sha.ComputeHash(UTF8Encoding.UTF8.GetBytes(tmp)); /* Deterministically hashed value - all uppercase*/
+                                    byte[] hashedImportedBytes = sha.ComputeHash(UTF8Encoding.UTF8.GetBytes(lineMatches.Groups[3].Value + strSalt)); /* Deterministically hashed value - all uppercase*/
                                     // SHA-512 gives 64 bytes. BitConverter writes them as
                                     // "AB-CD-..." and removing the dashes leaves 128 uppercase hex
                                     // characters, which are then quoted.
@@ -129,8 +128,7 @@ namespace Evmeria.FENVITIX.EventPreprocessor
                                     {
                                         /* read the string, hash it, and write the binary value to the output file */
 
-                                        string tmp = lineMatches.Groups[7].Captures[hdrIndex].Value + strSalt;
-                                        byte[] hashedImportedBytes = sha.ComputeHash(UTF8Encoding.UTF8.GetBytes(tmp));
+                                        byte[] hashedImportedBytes = sha.ComputeHash(UTF8Encoding.UTF8.GetBytes(lineMatches.Groups[7].Captures[hdrIndex].Value + strSalt));
                                         // Group 7 holds only the text between the quotes, with
                                         // doubled quotes kept as they are, so the delimiter is
                                         // added back here.
